@@ -94,3 +94,37 @@ namespace NorsaVel.Features
         }
     }
 }
+
+namespace NorsaVel.Features
+{
+    [HarmonyPatch(typeof(PunManager), "UpgradePlayer")]
+    internal static class BTU_ShareUpgrade
+    {
+        // Set while the share runs, so the teammates' upgrades are never shared again.
+        private static bool _sharing;
+
+        [HarmonyPostfix]
+        private static void Postfix(PunManager __instance, string _steamID, string _upgradeKey, int _amount)
+        {
+            if (_sharing || !HostGate.IsHostOrSolo()) return;
+            if (!BetterTeamUpgrades.EnableSharedUpgrades.Value) return;
+            // Only upgrade keys sorted at StatsManager.Start are supported; modded ones need their own switch.
+            bool vanilla = BetterTeamUpgrades.VanillaKeys.Contains(_upgradeKey);
+            if (!vanilla && !(BetterTeamUpgrades.ModdedKeys.Contains(_upgradeKey)
+                && BetterTeamUpgrades.EnableCustomUpgradeSyncing.Value)) return;
+            if (GameDirector.instance == null) return;
+
+            _sharing = true;
+            try
+            {
+                foreach (PlayerAvatar player in GameDirector.instance.PlayerList.ToList())
+                {
+                    string steamID = SemiFunc.PlayerGetSteamID(player);
+                    if (string.IsNullOrEmpty(steamID) || steamID == _steamID) continue;
+                    __instance.UpgradePlayer(steamID, _upgradeKey, _amount);
+                }
+            }
+            finally { _sharing = false; }
+        }
+    }
+}

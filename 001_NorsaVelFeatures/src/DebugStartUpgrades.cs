@@ -241,6 +241,9 @@ namespace NorsaVel.Features
                 SetCount(steamID, "playerUpgradeCrouchRest", DebugStartUpgrades.StartCrouchRest.Value, "crouch rest");
                 SetCount(steamID, "playerUpgradeMapPlayerCount", DebugStartUpgrades.StartMapPlayerCount.Value, "map player count");
                 SetCount(steamID, "playerUpgradeDeathHeadBattery", DebugStartUpgrades.StartDeathHeadBattery.Value, "death head battery");
+                SetCount(steamID, "playerUpgradeLaunch", DebugStartUpgrades.StartTumbleLaunch.Value, "tumble launch");
+                SetCount(steamID, "playerUpgradeTumbleClimb", DebugStartUpgrades.StartTumbleClimb.Value, "tumble climb");
+                SetCount(steamID, "playerUpgradeTumbleWings", DebugStartUpgrades.StartTumbleWings.Value, "tumble wings");
             }
             catch (System.Exception ex)
             {

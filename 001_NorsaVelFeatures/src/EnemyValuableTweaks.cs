@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
 
@@ -213,6 +214,23 @@ namespace NorsaVel.Features
             try { return parent.GetComponentInChildren<EnemyGnome>(true) != null; }
             catch { return false; }
         }
+    }
+
+    // Protection: a dropped orb is held indestructible by the shared HealthPackProtector until the
+    // "Orb - Timer" / "Orb - Cancel Checks" settings release it. HostOnlyMode leaves orbs to the game.
+    [HarmonyPatch(typeof(EnemyValuable), "Start")]
+    internal static class EVT_EnemyValuablePatch
+    {
+        internal static readonly List<EnemyValuable> Tracked = new List<EnemyValuable>();
+
+        static void Postfix(EnemyValuable __instance)
+        {
+            if (EnemyValuableTweaks.HostOnlyMode.Value || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+            Tracked.Add(__instance);
+            HealthPackProtection.ProtectObject(__instance.gameObject);
+        }
+
+        internal static void ClearTracked() => Tracked.Clear();
     }
 
     // Resets the per-level gnome counter; clears tracked orbs unless the level failed.

@@ -175,8 +175,19 @@ internal static class FHS_ImpactDetectorStartPatch
 /// <see cref="PhysGrabber.grabRange"/>.</summary>
 [HarmonyPatch(typeof(PhysGrabber), nameof(PhysGrabber.RayCheck),
     new System.Type[] { typeof(bool) })]
-internal static class GrabRangeUncap
+internal static class LongReachGrab
 {
+    public static ConfigEntry<bool> Enabled;
+
+    public static void Bind(ConfigFile cfg)
+    {
+        Enabled = cfg.Bind("Long Reach Grab", "Enabled", true,
+            "Let your grab reach as far as your Range upgrades allow, instead of stopping at the game's 10 m limit. Takes effect on restart.");
+    }
+
+    // Bind runs before PatchAll, so with the setting off the transpiler is never applied.
+    private static bool Prepare() => Enabled == null || Enabled.Value;
+
     private static readonly System.Reflection.FieldInfo GrabRangeField =
         AccessTools.Field(typeof(PhysGrabber), nameof(PhysGrabber.grabRange));
 
@@ -201,6 +212,6 @@ internal static class GrabRangeUncap
             }
         }
         if (!patched)
-            Plugin.Log.LogWarning("[GrabRangeUncap] maxDistance 10f not found in RayCheck — grab range left at vanilla (did the game update?).");
+            Plugin.Log.LogWarning("[LongReachGrab] maxDistance 10f not found in RayCheck — grab range left at vanilla (did the game update?).");
     }
 }

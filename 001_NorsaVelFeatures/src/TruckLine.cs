@@ -10,7 +10,7 @@ namespace NorsaVel.Features;
 /// </summary>
 class TruckLine : MonoBehaviour
 {
-    static readonly Color TruckLineColor = new(0.08f, 0.28f, 0.92f, 1f);
+    internal static readonly Color TruckLineColor = new(0.08f, 0.28f, 0.92f, 1f);
 
     /// <summary>
     /// The points are created once per level and moved on every pass.
@@ -172,7 +172,7 @@ class TruckLine : MonoBehaviour
     /// Checks LevelPathTruck first, then the first path point flagged as a truck or in a truck
     /// room.
     /// </summary>
-    static Vector3 ResolveTruckDestination()
+    internal static Vector3 ResolveTruckDestination()
     {
         if (LevelGenerator.Instance == null) return Vector3.zero;
 

@@ -55,13 +55,13 @@ namespace NorsaVel
         /// </summary>
         internal static bool IsRemoteClient() { try { return SemiFunc.IsMultiplayer() && !SemiFunc.IsMasterClient(); } catch { return false; } }
 
-        internal static ConfigEntry<T> BindHostOnly<T>(ConfigFile cfg, string section, string key, T def, string description,
+        internal static ConfigEntry<T> BindHostOnly<T>(ConfigFile cfg, string section, string key, T defaultValue, string description,
             AcceptableValueBase acceptableValues = null)
         {
             var desc = acceptableValues != null
                 ? new ConfigDescription(description, acceptableValues)
                 : new ConfigDescription(description, null);
-            var entry = cfg.Bind(section, key, def, desc);
+            var entry = cfg.Bind(section, key, defaultValue, desc);
             HostOnlyEntries.Add(entry);
             string label = FixNaming(key); // human-readable key (matches what MenuLib shows to players)
             HostOnlyLabels.Add(label);
