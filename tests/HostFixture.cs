@@ -16,6 +16,7 @@ namespace NorsaVel.Tests
     public sealed class HostFixture
     {
         public string GameFolder { get; }
+        public System.Collections.Generic.List<string> LoadLog { get; }
 
         public HostFixture()
         {
@@ -24,6 +25,14 @@ namespace NorsaVel.Tests
             GameHost.Layout(GameFolder);
             GameHost.Load(GameFolder);
             EngineLoop.Step();
+            LoadLog = BepInEx.Logging.Logger.History.ToList();
+        }
+
+        // Lays out another game folder, then puts the tests' own game folder back as the root.
+        public void Layout(string gameFolder)
+        {
+            GameHost.Layout(gameFolder);
+            BepInEx.Paths.SetRoot(GameFolder);
         }
     }
 
