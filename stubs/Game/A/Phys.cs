@@ -53,10 +53,14 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Break(float valueLost, Vector3 _contactPoint, int breakLevel, bool _loseValue) => BreakRPC(valueLost, _contactPoint, breakLevel, _loseValue);
 
+    // A value-losing break takes valueLost off the valuable and spills a coin bag's coins.
     [MethodImpl(MethodImplOptions.NoInlining), PunRPC]
     public void BreakRPC(float valueLost, Vector3 _contactPoint, int breakLevel, bool _loseValue)
     {
-        if (_loseValue && valuableObject != null) valuableObject.dollarValueCurrent -= valueLost;
+        if (!_loseValue) return;
+        if (valuableObject != null) valuableObject.dollarValueCurrent -= valueLost;
+        SurplusValuable bag = GetComponentInParent<SurplusValuable>();
+        if (bag != null) bag.spilled = true;
     }
 
     // An impact breaks off value in proportion to its force and the object's fragility.

@@ -31,7 +31,7 @@ public partial class ValuableObject : MonoBehaviour
 }
 
 public partial class NotValuableObject : MonoBehaviour { public bool hasHealth; public int healthCurrent; }
-public partial class SurplusValuable : MonoBehaviour { }
+public partial class SurplusValuable : MonoBehaviour { public bool spilled; }
 public partial class ValuableCauldronBox : MonoBehaviour { }
 public partial class WizardBroomValuable : MonoBehaviour { }
 public partial class PropaneTankTrap : MonoBehaviour { public bool trapActive; [MethodImpl(MethodImplOptions.NoInlining)] public void TrapActivate() => trapActive = true; }
