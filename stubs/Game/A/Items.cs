@@ -64,7 +64,16 @@ public partial class ItemBattery : MonoBehaviour
     public int batteryLifeInt = 4, batteryBars = 4, currentBars = 4;
     public bool batteryActive, isCharging;
 
+    // Sets the charge in bars; in multiplayer it goes to everyone through the item's view.
     public void BatteryFullPercentChange(int _batteryLifeInt, bool charge)
+    {
+        PhotonView pv = GetComponent<PhotonView>();
+        if (SemiFunc.IsMultiplayer() && pv != null) pv.RPC(nameof(BatteryFullPercentChangeRPC), RpcTarget.All, _batteryLifeInt, charge);
+        else BatteryFullPercentChangeRPC(_batteryLifeInt, charge);
+    }
+
+    [PunRPC]
+    public void BatteryFullPercentChangeRPC(int _batteryLifeInt, bool charge)
     {
         batteryLifeInt = currentBars = _batteryLifeInt;
         batteryLife = batteryBars > 0 ? _batteryLifeInt * 100f / batteryBars : 0f;
