@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's chainloader (not BepInEx's code): written from NorsaVel's calls; LoadPlugins/Reset are stand-in controls.
+// Stand-in for BepInEx's chainloader (not BepInEx's code): written from NorsaVel's calls; LoadPlugins is a stand-in control.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,8 +14,6 @@ namespace BepInEx.Bootstrap
         private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-
-        public static void Reset() => PluginInfos.Clear();
 
         public static void LoadPlugins(string pluginFolder)
         {
@@ -38,7 +36,7 @@ namespace BepInEx.Bootstrap
                         Log.LogWarning($"Skipping [{meta.Name} {meta.Version}]: a plugin with GUID {meta.GUID} is already loaded");
                         continue;
                     }
-                    var info = new PluginInfo { Metadata = meta, Dependencies = type.GetCustomAttributes<BepInDependency>().ToList(), Location = path };
+                    var info = new PluginInfo { Metadata = meta, Dependencies = type.GetCustomAttributes<BepInDependency>().ToList() };
                     found[meta.GUID] = (info, type);
                 }
             }

@@ -26,24 +26,20 @@ namespace BepInEx.Configuration
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue is below minValue");
             MinValue = minValue;
@@ -62,7 +58,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("No acceptable values");
             AcceptableValues = acceptableValues;
@@ -158,7 +154,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
 
         public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
         {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace BepInEx.Logging
 {
     [System.Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
 
     public class ManualLogSource
     {
@@ -17,7 +17,6 @@ namespace BepInEx.Logging
             lock (Logger.History) Logger.History.Add(line);
             System.Console.WriteLine(line);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);

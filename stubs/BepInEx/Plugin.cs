@@ -42,7 +42,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; set; }
         public IEnumerable<BepInDependency> Dependencies { get; set; }
-        public string Location { get; set; }
         public BaseUnityPlugin Instance { get; set; }
         public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
@@ -54,7 +53,7 @@ namespace BepInEx
             var type = GetType();
             var meta = type.GetCustomAttribute<BepInPlugin>() ?? throw new System.InvalidOperationException(type + " has no [BepInPlugin]");
             Info = Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) ? info
-                : new PluginInfo { Metadata = meta, Dependencies = type.GetCustomAttributes<BepInDependency>(), Location = type.Assembly.Location };
+                : new PluginInfo { Metadata = meta, Dependencies = type.GetCustomAttributes<BepInDependency>() };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }

@@ -9,7 +9,6 @@ namespace UnityEngine.AI
         public Vector3 position { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public int mask { get; set; }
         public bool hit { get; set; }
     }
 
@@ -32,7 +31,7 @@ namespace UnityEngine.AI
             {
                 Vector3 p = b.ClosestPoint(sourcePosition);
                 float d = Vector3.Distance(p, sourcePosition);
-                if (d <= maxDistance && d < hit.distance) hit = new NavMeshHit { position = p, normal = Vector3.up, distance = d, mask = 1, hit = true };
+                if (d <= maxDistance && d < hit.distance) hit = new NavMeshHit { position = p, normal = Vector3.up, distance = d, hit = true };
             }
             return hit.hit;
         }
@@ -49,16 +48,5 @@ namespace UnityEngine.AI
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
-    public struct Scene
-    {
-        public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
-        public bool isLoaded => name != null;
-    }
-    public static class SceneManager
-    {
-        static Scene active = new Scene { name = "Main", buildIndex = 0 };
-        public static Scene GetActiveScene() => active;
-    }
+    public static class SceneManager { }
 }

@@ -30,8 +30,6 @@ namespace UnityEngine
             }
         }
 
-        public string[] GetAllAssetNames() => defs.Select(d => d.GetProperty("name").GetString()).ToArray();
-        public Object LoadAsset(string name) => LoadAsset<Object>(name);
         public T LoadAsset<T>(string name) where T : Object
         {
             if (destroyed || name == null) return null;
@@ -42,13 +40,6 @@ namespace UnityEngine
                 loaded[name] = go = BuildPrefab(def);
             }
             return go as T ?? (typeof(Component).IsAssignableFrom(typeof(T)) ? go.GetComponent(typeof(T)) as T : null);
-        }
-        public Object[] LoadAllAssets() => GetAllAssetNames().Select(n => LoadAsset<Object>(n)).ToArray();
-        public T[] LoadAllAssets<T>() where T : Object => GetAllAssetNames().Select(n => LoadAsset<T>(n)).Where(a => a != null).ToArray();
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects) foreach (var g in loaded.Values) EngineLoop.DestroyNow(g);
-            destroyed = true;
         }
 
         static GameObject BuildPrefab(JsonElement def)

@@ -88,7 +88,7 @@ namespace UnityEngine
 
         static bool Copyable(Type t, bool engine)
         {
-            if (typeof(Delegate).IsAssignableFrom(t) || typeof(Events.UnityEvent).IsAssignableFrom(t)) return false;
+            if (typeof(Delegate).IsAssignableFrom(t)) return false;
             if (engine || t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
             if (t.IsArray) return Copyable(t.GetElementType(), false);
             if (t.IsGenericType) return t.GetGenericTypeDefinition() == typeof(List<>) && Copyable(t.GetGenericArguments()[0], false);

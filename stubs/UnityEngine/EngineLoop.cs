@@ -40,7 +40,6 @@ namespace UnityEngine
             try { RunRoutines(true); } finally { eofPhase = false; }
             foreach (var p in pending.ToArray())
                 if (p.at <= Time.time) { pending.Remove(p); DestroyNow(p.obj); }
-            Input.EndFrame();
         }
 
         public static void Run(float seconds, float deltaTime = 1f / 60f)
@@ -141,7 +140,7 @@ namespace UnityEngine
             foreach (var c in g.components.ToArray())
                 if (c is MonoBehaviour mb)
                 {
-                    StopRoutines(mb, null);
+                    StopRoutines(mb);
                     if (mb.onEnabled) { mb.onEnabled = false; Send(mb, "OnDisable"); }
                 }
             foreach (Transform t in g.transform.children.ToArray()) Deactivate(t.gameObject);
@@ -178,7 +177,7 @@ namespace UnityEngine
         {
             if (c is MonoBehaviour mb)
             {
-                StopRoutines(mb, null);
+                StopRoutines(mb);
                 if (mb.onEnabled) { mb.onEnabled = false; Send(mb, "OnDisable"); }
                 if (mb.awoken) Send(mb, "OnDestroy");
             }
@@ -187,16 +186,16 @@ namespace UnityEngine
 
         internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator e)
         {
-            var co = new Coroutine { owner = owner, root = e };
+            var co = new Coroutine { owner = owner };
             co.stack.Push(e);
             Advance(co);
             if (!co.done) routines.Add(co);
             return co;
         }
 
-        internal static void StopRoutines(MonoBehaviour owner, IEnumerator e)
+        internal static void StopRoutines(MonoBehaviour owner)
         {
-            foreach (var co in routines) if (co.owner == (object)owner && (e == null || co.root == e)) co.stopped = true;
+            foreach (var co in routines) if (co.owner == (object)owner) co.stopped = true;
         }
 
         static void RunRoutines(bool endOfFrame)
@@ -213,7 +212,6 @@ namespace UnityEngine
         {
             null => true,
             WaitForSeconds _ => Time.time >= co.resumeAt,
-            CustomYieldInstruction c => !c.keepWaiting,
             Coroutine c => c.done || c.stopped,
             _ => true,
         };
@@ -231,10 +229,9 @@ namespace UnityEngine
                 if (co.stopped) return;
                 if (!moved) { co.stack.Pop(); continue; }
                 object y = top.Current;
-                if (y is IEnumerator ie && y is not CustomYieldInstruction) { co.stack.Push(ie); continue; }
+                if (y is IEnumerator ie) { co.stack.Push(ie); continue; }
                 co.wait = y;
                 if (y is WaitForSeconds w) co.resumeAt = Time.time + w.seconds;
-                if (y is CustomYieldInstruction c && !c.keepWaiting) co.wait = null;
                 return;
             }
             co.done = true;
@@ -266,42 +263,22 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode
-    {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-    }
-
     public static class Input
     {
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         public static void SetAxis(string axis, float value) => axes[axis] = value;
-        public static void SetKey(KeyCode key, bool isDown)
-        {
-            if (isDown && held.Add(key)) down.Add(key);
-            if (!isDown) held.Remove(key);
-        }
         public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
         public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        internal static void EndFrame() => down.Clear();
-        internal static void Reset() { axes.Clear(); held.Clear(); EndFrame(); }
+        internal static void Reset() { axes.Clear(); }
     }
 
     public static class Screen
     {
         public static int width => 1920;
-        public static int height => 1080;
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
         public static void LogWarning(object message) => Console.WriteLine("[Unity Warning] " + message);
         public static void LogError(object message) => Console.WriteLine("[Unity Error] " + message);
         public static void LogException(Exception exception) => Console.WriteLine("[Unity Exception] " + exception);

@@ -3,8 +3,8 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
 
     public class GuiRecord
     {
@@ -19,7 +19,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text;
-        public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text ?? ""; }
     }
 
@@ -44,13 +43,6 @@ namespace UnityEngine
             normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
         }
         float Size => fontSize > 0 ? fontSize : 13f;
-        public Vector2 CalcSize(GUIContent content)
-        {
-            string[] lines = (content?.text ?? "").Split('\n');
-            int longest = 0;
-            foreach (string l in lines) longest = Math.Max(longest, l.Length);
-            return new Vector2(longest * Size * 0.5f, lines.Length * Size * 1.2f);
-        }
         public float CalcHeight(GUIContent content, float width)
         {
             int lines = 0;
@@ -63,8 +55,6 @@ namespace UnityEngine
     public class GUISkin
     {
         public GUIStyle label = new GUIStyle { normal = { textColor = new Color(0.9f, 0.9f, 0.9f) } };
-        public GUIStyle box = new GUIStyle { alignment = TextAnchor.UpperCenter, normal = { textColor = new Color(0.8f, 0.8f, 0.8f) } };
-        public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter, normal = { textColor = new Color(0.9f, 0.9f, 0.9f) } };
     }
 
     public static class GUI
@@ -75,12 +65,7 @@ namespace UnityEngine
         {
             if (EngineLoop.inGui) EngineLoop.GuiRecords.Add(new GuiRecord { Kind = kind, Position = position, Text = text, Color = color, Texture = texture, Style = style });
         }
-        public static void Label(Rect position, string text) => Record("Label", position, text, null, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text, null, style);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("Label", position, content?.text, null, style);
-        public static void Box(Rect position, string text) => Record("Box", position, text, null, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text, null, style);
         public static void DrawTexture(Rect position, Texture image) => Record("DrawTexture", position, null, image, null);
-        public static bool Button(Rect position, string text) { Record("Button", position, text, null, skin.button); return false; }
     }
 }

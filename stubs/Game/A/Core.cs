@@ -6,7 +6,7 @@ using UnityEngine;
 
 public static partial class SemiFunc
 {
-    public enum Rarity { Common, Uncommon, Rare, UltraRare }
+    public enum Rarity { Common }
     public enum itemType { drone = 0, item_upgrade = 3, healthPack = 8 }
 
     [MethodImpl(MethodImplOptions.NoInlining)] public static bool IsMultiplayer() => PhotonNetwork.InRoom;
@@ -64,7 +64,7 @@ public partial class RunManager : MonoBehaviour
 
 public partial class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Main, Outro }
+    public enum gameState { Main }
     public static GameDirector instance;
     public List<PlayerAvatar> PlayerList = new List<PlayerAvatar>();
     public gameState currentState = gameState.Main;

@@ -91,7 +91,7 @@ public partial class PhysGrabObjectComponentInsideBoxChecker : MonoBehaviour
 
 public partial class PhysGrabCart : MonoBehaviour
 {
-    public enum State { Locked, Dragged, Handled }
+    public enum State { Locked, Handled }
     public State currentState;
     public Rigidbody rb;
     public PhysGrabObjectGrabArea physGrabObjectGrabArea;

@@ -125,7 +125,7 @@ public partial class CosmeticWorldObject : MonoBehaviour
 
 public partial class ValuableDiscoverGraphic : MonoBehaviour
 {
-    public enum State { Discover, Reminder, Bad }
+    public enum State { Discover }
     public State state;
     public PhysGrabObject target;
     public RectTransform middle, topLeft, topRight, botLeft, botRight;
