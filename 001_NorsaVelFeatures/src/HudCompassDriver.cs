@@ -62,8 +62,10 @@ namespace NorsaVel.Features
                 foreach (ExtractionPoint ep in Object.FindObjectsOfType<ExtractionPoint>())
                     if (ep.StateIs(ExtractionPoint.State.Active)) DrawDot(from, ep.transform.position, Color.red);
             }
-            if (HudCompass.ShowTruckDot.Value && LevelGenerator.Instance != null)
-                DrawDot(from, TruckLine.ResolveTruckDestination(), TruckLine.TruckLineColor);
+            // ResolveTruckDestination gives Vector3.zero when it finds no truck.
+            Vector3 truck = TruckLine.ResolveTruckDestination();
+            if (HudCompass.ShowTruckDot.Value && truck != Vector3.zero)
+                DrawDot(from, truck, TruckLine.TruckLineColor);
             GUI.color = prev;
         }
 
