@@ -49,6 +49,26 @@ namespace NorsaVel.Tests
         }
 
         [Fact]
+        public void Old_zero_or_blank_caps_are_migrated_to_no_cap_once()
+        {
+            var built = NorsaVel.Features.UpgradeCap.Caps;
+            string Cap(string key) { Config.TryGetEntry(Caps, key, out BepInEx.Configuration.ConfigEntry<string> e); return e.Value; }
+            void OpenMainMenu() { NorsaVel.Features.UpgradeCap.Caps = null; new GameObject("Main Menu").AddComponent<MainMenuOpen>(); }
+            try
+            {
+                OpenMainMenu();
+                Set("Upgrade Cap", "_CapZeroSemanticsMigrated", false);
+                Set(Caps, "playerUpgradeSpeed", "0"); Set(Caps, "playerUpgradeRange", " "); Set(Caps, "playerUpgradeHealth", "2");
+                OpenMainMenu();
+                Assert.Equal(new[] { "-1", "-1", "2" }, new[] { Cap("playerUpgradeSpeed"), Cap("playerUpgradeRange"), Cap("playerUpgradeHealth") });
+                Set(Caps, "playerUpgradeSpeed", "0");
+                OpenMainMenu();
+                Assert.Equal("0", Cap("playerUpgradeSpeed"));
+            }
+            finally { NorsaVel.Features.UpgradeCap.Caps = built; }
+        }
+
+        [Fact]
         public void The_monster_strength_cap_sets_the_grab_target_on_enemies_only_when_set()
         {
             var pa = GameStandIn.AddPlayer("me", "Me");
