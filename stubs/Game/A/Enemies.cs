@@ -112,7 +112,8 @@ public partial class EnemyParent : MonoBehaviour
 public partial class EnemyBang : MonoBehaviour
 {
     public Enemy enemy;
-    [MethodImpl(MethodImplOptions.NoInlining), PunRPC] public void ExplodeRPC() { if (enemy != null && enemy.Health != null) enemy.Health.DeathRPC(); }
+    // An exploding enemy is removed without a lethal hurt, so the explosion itself does not go through DeathRPC.
+    [MethodImpl(MethodImplOptions.NoInlining), PunRPC] public void ExplodeRPC() { }
 }
 
 public partial class EnemyValuable : MonoBehaviour
