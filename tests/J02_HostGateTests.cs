@@ -72,13 +72,14 @@ namespace NorsaVel.Tests
             Assert.False(mute.gameObject.activeSelf);
         }
 
-        // Runs the host in another game folder whose .cfg already holds the given lines, and returns its output.
-        internal static string RunHostWith(HostFixture host, string name, string cfg)
+        // Runs the host in another game folder whose .cfg already holds the given lines, less the removed plug-in files, and returns its output.
+        internal static string RunHostWith(HostFixture host, string name, string cfg, params string[] removed)
         {
             string game = Path.Combine(Path.GetTempPath(), "norsavel-" + name + "-" + Environment.ProcessId);
             if (Directory.Exists(game)) Directory.Delete(game, true);
             host.Layout(game);
             File.WriteAllText(Path.Combine(game, "BepInEx", "config", "minotro.repo.norsavel.cfg"), cfg);
+            foreach (string file in removed) File.Delete(Path.Combine(game, "BepInEx", "plugins", file));
             var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{game}\"")
             { RedirectStandardOutput = true, UseShellExecute = false };
             using var p = Process.Start(psi);

@@ -68,5 +68,16 @@ namespace NorsaVel.Tests
             PhotonStandIn.EnterRoomAsClient();
             Assert.False(EPCB_ExtractionPointPatch.ConfirmButtons.ContainsKey(Point()));
         }
+
+        [Fact]
+        public void The_bundle_is_read_beside_the_plugin_in_the_game_folder_and_without_it_NorsaVel_still_loads()
+        {
+            static string Bundle(string name) => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "norsavel-" + name + "-" + System.Environment.ProcessId,
+                "BepInEx", "plugins", "extractionpointconfirmbutton_assets");
+            Assert.Contains($"Loading asset bundle from \"{Bundle("bundle")}\"", J02_HostGateTests.RunHostWith(Host, "bundle", ""));
+            string output = J02_HostGateTests.RunHostWith(Host, "nobundle", "", "extractionpointconfirmbutton_assets");
+            Assert.Contains($"AssetBundle not found at \"{Bundle("nobundle")}\"", output);
+            Assert.Contains("NorsaVel v0.2.37 loaded.", output);
+        }
     }
 }
