@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
@@ -39,16 +38,8 @@ namespace NorsaVel.Tests
         [Fact]
         public void Without_REPOLib_the_plugin_is_disabled_and_binds_nothing()
         {
+            string output = J02_HostGateTests.RunHostWith(Host, "norepolib", "", "REPOLib.dll");
             string game = Path.Combine(Path.GetTempPath(), "norsavel-norepolib-" + System.Environment.ProcessId);
-            if (Directory.Exists(game)) Directory.Delete(game, true);
-            Host.Layout(game);
-            File.Delete(Path.Combine(game, "BepInEx", "plugins", "REPOLib.dll"));
-            var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(System.AppContext.BaseDirectory, "Host.dll")}\" \"{game}\"")
-            { RedirectStandardOutput = true, UseShellExecute = false };
-            using var p = Process.Start(psi);
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-
             Assert.Contains("NorsaVel disabled", output);
             Assert.DoesNotContain("NorsaVel v0.2.37 loaded.", output);
             string cfg = Path.Combine(game, "BepInEx", "config", "minotro.repo.norsavel.cfg");
