@@ -164,7 +164,8 @@ namespace NorsaVel.Features
         // Called from the EnemyParent.DespawnRPC postfix.
         internal static void RemoveEnemyMarker(EnemyParent parent)
         {
-            if (parent == null || !ShowEnemies.Value) return;
+            // Not gated on ShowEnemies, so a marker added before it was turned off still goes.
+            if (parent == null) return;
             Enemy enemy = parent.Enemy;
             if (enemy == null) return;
             GameObject host = GetEnemyMarkerHost(enemy);
@@ -188,7 +189,7 @@ namespace NorsaVel.Features
         }
         internal static void RemovePlayerFromMap(PlayerAvatar playerAvatar)
         {
-            if (!ShowTeammates.Value || playerAvatar == null) return;
+            if (playerAvatar == null) return;
             MapCustom mapCustom = playerAvatar.GetComponent<MapCustom>();
             if (mapCustom == null) return;
             if (mapCustom.mapCustomEntity != null)

@@ -63,8 +63,8 @@ internal static class HaulerUnlimitedCargo
         __instance.tooBigOffenders = new HashSet<PhysGrabObject>();
         __instance.tooFullOffenders = new HashSet<PhysGrabObject>();
         __instance.UpdateStickyMessage();
-        // The screen is only refreshed while something is inside.
-        if (__instance.validObjectsInBox.Count > 0) __instance.UpdateTextScreen();
+        // The screen is refreshed on every find, so an emptied box shows $0.
+        __instance.UpdateTextScreen();
         // Skips the vanilla size and fullness checks.
         return false;
     }

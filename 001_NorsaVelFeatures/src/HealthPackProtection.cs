@@ -152,9 +152,9 @@ internal sealed class HealthPackProtector : MonoBehaviour
     {
         if (_done) return;
         if (_impact == null) { MakeDestructible(); return; }
-        // If anything else turns destroyDisable off, the protector gives up and leaves that
-        // setting alone.
-        if (!_impact.destroyDisable) { _done = true; Destroy(this); return; }   // someone else cleared it
+        // If anything else turns destroyDisable off, the protector gives up, clears its tint and
+        // leaves that setting alone.
+        if (!_impact.destroyDisable) { _done = true; HealthPackTintSync.SetProtected(gameObject, false); Destroy(this); return; }   // someone else cleared it
 
         if (EnemyValuableTweaks.EnableTimer == null || EnemyValuableTweaks.EnableTimer.Value)
         {

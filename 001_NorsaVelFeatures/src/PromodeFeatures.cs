@@ -78,6 +78,8 @@ namespace NorsaVel.Features
             Coroutine coroutine = StartPluginCoroutine(DelayedCreateHealthUI(enemyHealth));
             if (coroutine != null)
                 CreateHealthCoroutines[enemyHealth] = coroutine;
+            else // no coroutine can run: the first creation attempt runs at once
+                DelayedCreateHealthUI(enemyHealth).MoveNext();
         }
 
         internal static void StopCreateHealthCoroutine(EnemyHealth enemyHealth)
@@ -409,7 +411,7 @@ namespace NorsaVel.Features
                 toLabel.normalized,
                 distance,
                 occlusionMask,
-                QueryTriggerInteraction.Collide
+                QueryTriggerInteraction.Ignore
             );
 
             for (int i = 0; i < hits.Length; i++)

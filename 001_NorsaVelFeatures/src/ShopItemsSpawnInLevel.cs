@@ -968,9 +968,9 @@ namespace NorsaVel.Features
                         continue;
                 }
 
-                // Only disabled entries are stored, which is why the filter in GetRandomItemOfType
-                // treats a match as a block.
-                if (!entry.Value) DisallowedItems.Add(entry);
+                // Every entry is stored, and the filter in GetRandomItemOfType blocks those that are
+                // off when it runs, so a switch made later in the session holds.
+                DisallowedItems.Add(entry);
             }
         }
 
