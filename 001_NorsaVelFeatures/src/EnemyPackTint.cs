@@ -564,8 +564,8 @@ internal static class HPP_EmptyTankFragilePatch
         try
         {
             if (!Active) return;
-            var detheme = __instance.GetComponentInChildren<PhysGrabObjectImpactDetector>();
-            if (detheme != null) detheme.fragilityMultiplier = FragileMultiplier;
+            var detector = __instance.GetComponentInChildren<PhysGrabObjectImpactDetector>();
+            if (detector != null) detector.fragilityMultiplier = FragileMultiplier;
             var grab = __instance.GetComponent<PhysGrabObject>();
             if (grab == null) return;
             // Destroyed objects are pruned first, so the static set does not keep stale entries.

@@ -117,10 +117,10 @@ internal static class ExtraCosmeticBoxes
             {
                 // Even split across the types.
                 int rarity = UnityEngine.Random.Range(0, entryTotal);
-                int before1 = vd.cosmeticWorldObjectTargetAmount;
+                int beforeSpawn = vd.cosmeticWorldObjectTargetAmount;
                 vd.SpawnCosmeticWorldObject((SemiFunc.Rarity)rarity, volumeIndexes, volumes);
                 // A rarity only counts if the target amount actually rose.
-                if (vd.cosmeticWorldObjectTargetAmount > before1) byType[rarity]++; // no free volume of that type → skipped
+                if (vd.cosmeticWorldObjectTargetAmount > beforeSpawn) byType[rarity]++; // no free volume of that type → skipped
             }
 
             // For example, extra 10 with before 6 and after 14 gives spawned 8, logged as "+8/10".

@@ -92,7 +92,7 @@ static class MPH_PlayerNamePatch
         if (player == null || player.isLocal || __instance.text == null) return;
 
         bool alwaysInRange = MultiplayerPlayerHealth.AlwaysShowInRange != null && MultiplayerPlayerHealth.AlwaysShowInRange.Value;
-        bool replaceTag = MultiplayerPlayerHealth.Enabled != null && MultiplayerPlayerHealth.Enabled.Value;
+        bool showHealth = MultiplayerPlayerHealth.Enabled != null && MultiplayerPlayerHealth.Enabled.Value;
         // A font size at or below 1 is the only sign used that the tag is hidden.
         bool tagSuppressed = __instance.text.fontSize <= MultiplayerPlayerHealth.HideAtFontSize;
 
@@ -104,7 +104,7 @@ static class MPH_PlayerNamePatch
         }
 
         // A suppressed tag stays invisible and gets no health line.
-        if ((alwaysInRange || replaceTag) && tagSuppressed)
+        if ((alwaysInRange || showHealth) && tagSuppressed)
         {
             // Keep the suppressed name tag fully transparent.
             Color hidden = __instance.text.color;
@@ -117,7 +117,7 @@ static class MPH_PlayerNamePatch
             return;
         }
 
-        if (!replaceTag) return;
+        if (!showHealth) return;
 
         PlayerHealth health = player.playerHealth;
         if (health == null) return;

@@ -102,7 +102,7 @@ sealed class OOB_Driver : MonoBehaviour
 
             // Persisted-stuck watchlist: only rescue once it's sat stuck out here for the full dwell window.
             // A moving item drops off the watchlist, so a thrown item is never yanked back.
-            float elapsed = _stuck.TryGetValue(po, out float e0) ? e0 + OutOfBoundsRescue.ScanInterval : OutOfBoundsRescue.ScanInterval;
+            float elapsed = _stuck.TryGetValue(po, out float prev) ? prev + OutOfBoundsRescue.ScanInterval : OutOfBoundsRescue.ScanInterval;
             // A rescued item isn't carried over. If no player was found or the teleport failed, it
             // starts counting again on the next scan.
             if (elapsed >= OutOfBoundsRescue.DwellSeconds) Rescue(po);

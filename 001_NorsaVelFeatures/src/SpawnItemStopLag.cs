@@ -416,10 +416,10 @@ namespace NorsaVel.Features
             bool timedOut = (Time.time - _unlockTime) >= 4f;
             if (!settled && !timedOut) return;
             Vector3 end = transform.position;
-            float endDrop = end.y - _spawnPos.y;
-            float peakDrop = _peakY - _spawnPos.y;
+            float deltaY = end.y - _spawnPos.y;
+            float peakDeltaY = _peakY - _spawnPos.y;
             // For example, a spawn at y=3 that ends at y=4.5 or peaks above y=5 is tagged ROSE.
-            bool rose = endDrop > 1f || peakDrop > 2f;
+            bool rose = deltaY > 1f || peakDeltaY > 2f;
             string tag = rose ? "   <<< ROSE" : "";
             PhysGrabObject po = GetComponent<PhysGrabObject>();
             string kind = po != null ? ShopItemsSpawnInLevel.ItemKind(po) : "?";
@@ -427,7 +427,7 @@ namespace NorsaVel.Features
             float toTruck = ShopItemsSpawnInLevel.DistToTruck(end);
             Plugin.Log.LogInfo($"[LevelGenProbe] {kind,-13} '{gameObject.name}' " +
                 $"spawn=({_spawnPos.x:F1},{_spawnPos.y:F1},{_spawnPos.z:F1}) settle=({end.x:F1},{end.y:F1},{end.z:F1}) " +
-                $"deltaY={endDrop:F2} peakDeltaY={peakDrop:F2} toTruck={toTruck:F1} aboveFloor={rayAbove:F1}{tag}");
+                $"deltaY={deltaY:F2} peakDeltaY={peakDeltaY:F2} toTruck={toTruck:F1} aboveFloor={rayAbove:F1}{tag}");
             // Each probe logs once and then removes itself.
             Destroy(this);
         }

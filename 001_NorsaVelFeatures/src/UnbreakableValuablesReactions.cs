@@ -90,10 +90,10 @@ internal static class UV_EggProrateCrackPatch
 
             // Clamped to 0..1 so a current value above the original counts as no loss and the
             // ratio never goes negative.
-            float value = Mathf.Clamp01(valuable.dollarValueCurrent / valuable.dollarValueOriginal);
+            float ratio = Mathf.Clamp01(valuable.dollarValueCurrent / valuable.dollarValueOriginal);
             // Example: 45 left of 100 gives ratio 0.45, (1 - 0.45) * 5 = 2.75, floored to 2, so
             // states 0 and 1 may still advance but state 2 may not.
-            int allowedCrackState = Mathf.FloorToInt((1f - value) * 5f);   // 0.2 -> allow state0; 0.4 -> state1; 0.6 -> state2; 0.8 -> state3
+            int allowedCrackState = Mathf.FloorToInt((1f - ratio) * 5f);   // 0.2 -> allow state0; 0.4 -> state1; 0.6 -> state2; 0.8 -> state3
             int currentState = (int)__instance.currentState;
 
             // Returning false skips the vanilla Crack, so the egg holds its current state until

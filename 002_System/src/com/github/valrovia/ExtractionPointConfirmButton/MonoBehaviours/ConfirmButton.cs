@@ -131,8 +131,8 @@ public class ConfirmButton : MonoBehaviour
 
         float eval = _extractionPoint.buttonPressAnimationCurve.Evaluate(_buttonAnimationEval);
 
-        Color color1 = new Color(1f, 0.5f, 0f, 1f);
-        _buttonVisualTransform.GetComponent<MeshRenderer>().material.SetColor("_EmissionColor", Color.Lerp(color1, Color.white, eval));
+        Color orange = new Color(1f, 0.5f, 0f, 1f);
+        _buttonVisualTransform.GetComponent<MeshRenderer>().material.SetColor("_EmissionColor", Color.Lerp(orange, Color.white, eval));
 
         // The scale never drops below half height while animating, although the press starts it at
         // 0.1.
