@@ -71,9 +71,9 @@ namespace NorsaVel.Features
             // Names of every instance field on StatsManager, public or not. A stats key that also
             // exists as a field counts as built-in; any other key counts as modded.
             var vanillaFields = typeof(StatsManager).GetFields(
-                System.Reflection.BindingFlags.Instance |
-                System.Reflection.BindingFlags.NonPublic |
-                System.Reflection.BindingFlags.Public)
+                BindingFlags.Instance |
+                BindingFlags.NonPublic |
+                BindingFlags.Public)
                 .Select(f => f.Name).ToHashSet();
 
             foreach (var kvp in BetterTeamUpgrades.GetDictionaryOfDictionaries(__instance))

@@ -257,7 +257,7 @@ internal static class HazardItemRescue
         // Example: 4 bars gives barSize 25, so a batteryLife of 60 rounds to bar 2. Anything under
         // 12.5 rounds to 0 and is skipped.
         float barSize = 100f / b.batteryBars;
-        int   bar     = (int)System.Math.Round(b.batteryLife / barSize);
+        int   bar     = (int)Math.Round(b.batteryLife / barSize);
         if (bar < 1) return;                                          // already mid-wreck — not a live reading
 
         // Prune vehicles that were despawned, so the dictionary doesn't keep growing.

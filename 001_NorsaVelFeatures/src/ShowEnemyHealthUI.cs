@@ -13,9 +13,9 @@ namespace NorsaVel.Features
         internal static readonly System.Collections.Generic.Dictionary<EnemyHealth, Coroutine> CreateHealthCoroutines
             = new System.Collections.Generic.Dictionary<EnemyHealth, Coroutine>();
 
-        internal static Coroutine StartPluginCoroutine(System.Collections.IEnumerator routine)
+        internal static Coroutine StartPluginCoroutine(IEnumerator routine)
         {
-            var instance = NorsaVel.Plugin.Instance;
+            var instance = Plugin.Instance;
             // Returns null when the plugin object is inactive, because Unity cannot start
             // coroutines there; callers fall back to running the work at once.
             if (instance == null || routine == null || !instance.isActiveAndEnabled)
@@ -25,7 +25,7 @@ namespace NorsaVel.Features
 
         internal static void StopPluginCoroutine(Coroutine coroutine)
         {
-            var instance = NorsaVel.Plugin.Instance;
+            var instance = Plugin.Instance;
             if (instance != null && coroutine != null)
                 instance.StopCoroutine(coroutine);
         }
@@ -93,7 +93,7 @@ namespace NorsaVel.Features
             }
         }
 
-        internal static System.Collections.IEnumerator DelayedCreateHealthUI(EnemyHealth enemyHealth)
+        internal static IEnumerator DelayedCreateHealthUI(EnemyHealth enemyHealth)
         {
             // For the first 3 s it retries every frame so the label appears quickly after spawn;
             // after that it polls every 0.5 s to limit cost while the UI parent or prefab is
@@ -180,13 +180,13 @@ namespace NorsaVel.Features
                 try { healthUI.Show(enemyHealth, screenspaceOffset); }
                 catch (Exception ex)
                 {
-                    NorsaVel.Plugin.Log.LogDebug($"[ShowEnemyHealth] immediate ShowHealthUI fallback failed: {ex}");
+                    Plugin.Log.LogDebug($"[ShowEnemyHealth] immediate ShowHealthUI fallback failed: {ex}");
                     RemoveHealthUI(enemyHealth);
                 }
             }
         }
 
-        internal static System.Collections.IEnumerator DelayedShowHealthUI(SEH_EnemyHealthUI healthUI, EnemyHealth enemyHealth, Vector3 offset)
+        internal static IEnumerator DelayedShowHealthUI(SEH_EnemyHealthUI healthUI, EnemyHealth enemyHealth, Vector3 offset)
         {
             // Conditions can change during the frame wait, so displayability is checked again
             // before showing.
@@ -202,7 +202,7 @@ namespace NorsaVel.Features
             }
             catch (Exception ex)
             {
-                NorsaVel.Plugin.Log.LogDebug($"[ShowEnemyHealth] DelayedShowHealthUI exception: {ex}");
+                Plugin.Log.LogDebug($"[ShowEnemyHealth] DelayedShowHealthUI exception: {ex}");
                 // Errors during cleanup are swallowed so a failed show cannot throw out of the
                 // coroutine.
                 try { RemoveHealthUI(enemyHealth); } catch { }
@@ -328,7 +328,7 @@ namespace NorsaVel.Features
             parent.valueLostList?.Add(valueLost);
         }
 
-        internal static System.Collections.IEnumerator DelayedSetText(WorldSpaceUIValueLost valueLost, string targetText)
+        internal static IEnumerator DelayedSetText(WorldSpaceUIValueLost valueLost, string targetText)
         {
             yield return null;
             // The value-lost text reference may not be assigned one frame after creation, so there

@@ -48,7 +48,7 @@ internal static class UV_WeaponSwingPatch
 }
 
 // ----- Source 2: physics impact -----
-[HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "Break", new System.Type[] { typeof(float), typeof(UnityEngine.Vector3), typeof(int), typeof(bool) })]
+[HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "Break", new System.Type[] { typeof(float), typeof(Vector3), typeof(int), typeof(bool) })]
 internal static class UV_PhysicsImpactPatch
 {
     private static void Prefix(PhysGrabObjectImpactDetector __instance, ref float valueLost)
