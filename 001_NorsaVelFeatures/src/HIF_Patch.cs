@@ -34,8 +34,8 @@ namespace NorsaVel.Features
             if (!pa.isSprinting) return;
 
             // Only the horizontal part of the player's raw velocity is used.
-            Vector3 prawVel = pa.rbVelocityRaw;
-            Vector3 playerVel = new Vector3(prawVel.x, 0f, prawVel.z);
+            Vector3 rawVel = pa.rbVelocityRaw;
+            Vector3 playerVel = new Vector3(rawVel.x, 0f, rawVel.z);
             float speed = playerVel.magnitude;
             // Speed here is horizontal only, so falling or jumping while sprinting does not count
             // toward the threshold.
@@ -54,11 +54,10 @@ namespace NorsaVel.Features
             {
                 // Accelerate the object toward the desired horizontal velocity. This runs after
                 // the native grab physics has finished, so the object's own handling isn't disturbed.
-                Vector3 desiredHorizVel = playerVel * HeldItemFollow.FollowStrength.Value;
                 // Includes the full horizontal difference, so a sideways drift is also pulled back
                 // toward the player's direction. Example: player (4,0,0), strength 1, object
                 // (1,0,1) gives change (3,0,-1).
-                Vector3 velocityChange = desiredHorizVel - objHorizVel;
+                Vector3 velocityChange = desiredVel - objHorizVel;
                 // Acceleration mode ignores mass, so heavy and light objects are pulled equally
                 // hard for the same FollowAccel.
                 rb.AddForce(velocityChange * HeldItemFollow.FollowAccel.Value, ForceMode.Acceleration);

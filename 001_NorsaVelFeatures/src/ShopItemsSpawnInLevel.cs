@@ -501,10 +501,10 @@ namespace NorsaVel.Features
             SpawnItem(item, spawnAt, volume.transform.rotation);
             if (VerboseLevelGen != null && VerboseLevelGen.Value)
             {
-                Vector3 volGizmoPos = volume.transform.position;
+                Vector3 volumePos = volume.transform.position;
                 Plugin.Log.LogInfo($"[GenSpawn] OUR {type} '{item.name}' volType={(int)volume.VolumeType} " +
                     $"spawn=({spawnAt.x:F1},{spawnAt.y:F1},{spawnAt.z:F1}) aboveFloor={HeightAboveRoomFloor(spawnAt):F1} " +
-                    $"toTruck={DistToTruck(spawnAt):F1} volAboveFloor={HeightAboveRoomFloor(volGizmoPos):F1}");
+                    $"toTruck={DistToTruck(spawnAt):F1} volAboveFloor={HeightAboveRoomFloor(volumePos):F1}");
             }
 
             return true;
@@ -584,14 +584,14 @@ namespace NorsaVel.Features
 
                     // A navmesh point within 1.5 m counts as already reachable;
                     // IsOnReachableGround uses the same radius.
-                    if (UnityEngine.AI.NavMesh.SamplePosition(p, out var hit, 1.5f, UnityEngine.AI.NavMesh.AllAreas))
+                    if (UnityEngine.AI.NavMesh.SamplePosition(p, out _, 1.5f, UnityEngine.AI.NavMesh.AllAreas))
                     { ok++; continue; } // already on reachable ground
 
-                    if (UnityEngine.AI.NavMesh.SamplePosition(p, out var hit2, 20f, UnityEngine.AI.NavMesh.AllAreas))
+                    if (UnityEngine.AI.NavMesh.SamplePosition(p, out var hit, 20f, UnityEngine.AI.NavMesh.AllAreas))
                     {
                         // The destination is lifted 0.6 m so the item lands on the navmesh surface
                         // instead of being placed inside it.
-                        var dest = hit2.position + Vector3.up * 0.6f; // drop onto the surface
+                        var dest = hit.position + Vector3.up * 0.6f; // drop onto the surface
                         try { po.Teleport(dest, po.transform.rotation); moved++; continue; }
                         catch { /* fall through to stranded */ }
                     }
@@ -706,11 +706,11 @@ namespace NorsaVel.Features
         // spawn point, else world origin.
         internal static Vector3 TruckPosition()
         {
-            var ld = LevelGenerator.Instance;
-            if (ld != null && ld.LevelPathTruck != null)
-                return ld.LevelPathTruck.transform.position;
-            var sd = TruckSafetySpawnPoint.instance;
-            return sd != null ? sd.transform.position : Vector3.zero;
+            var levelGen = LevelGenerator.Instance;
+            if (levelGen != null && levelGen.LevelPathTruck != null)
+                return levelGen.LevelPathTruck.transform.position;
+            var safetySpawn = TruckSafetySpawnPoint.instance;
+            return safetySpawn != null ? safetySpawn.transform.position : Vector3.zero;
         }
 
         internal static float DistToTruck(Vector3 pos)
@@ -983,7 +983,7 @@ namespace NorsaVel.Features
             {
                 if (it == null) continue;
                 // 3 = upgrade, 0 = drone, 8 = health pack.
-                if ((int)it.itemType != 3 && (int)it.itemType != 0 && (int)it.itemType != 8) continue;
+                if ((int)it.itemType != ItemTypeUpgrade && (int)it.itemType != ItemTypeDrone && (int)it.itemType != ItemTypeHealthPack) continue;
                 string purchaseCap = it.maxPurchase ? it.maxPurchaseAmount.ToString() : "unlimited";
                 Plugin.Log.LogInfo($"[ShopItems] Caps for '{it.name}': maxAmount(spawn/level)={it.maxAmount}, "
                     + $"maxAmountInShop={it.maxAmountInShop}, maxPurchase={purchaseCap}.");

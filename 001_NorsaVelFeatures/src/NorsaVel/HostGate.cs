@@ -173,9 +173,9 @@ namespace NorsaVel
                     if (HostValues.Count > 0) HostValues.Clear(); // host's own effective values authoritative locally
                     if (IsInRoom())
                     {
-                        // The step is fixed at 0.5 to match HostGateDriver.Interval. With a 3 s
+                        // The step is HostGateDriver.Interval, the time between ticks. With a 3 s
                         // heartbeat, that means a broadcast every sixth tick.
-                        _heartbeat -= 0.5f;
+                        _heartbeat -= HostGateDriver.Interval;
                         // _dirty clears only after a broadcast inside a room, so changes made
                         // outside a room are sent after joining.
                         if (_dirty || _heartbeat <= 0f) { BroadcastSnapshot(); _dirty = false; _heartbeat = HeartbeatSeconds; }
@@ -345,8 +345,7 @@ namespace NorsaVel
     internal sealed class HostGateDriver : MonoBehaviour
     {
         /// <summary>
-        /// HostGate.Tick lowers its heartbeat by this same 0.5 s per call. If one value changes,
-        /// the other must change with it.
+        /// HostGate.Tick lowers its heartbeat by this same 0.5 s per call.
         /// </summary>
         internal const float Interval = 0.5f;
         private float _timer;
